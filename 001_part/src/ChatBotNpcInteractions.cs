@@ -5,7 +5,6 @@ using Google.Cloud.Speech.V1;
 using MetaversePack.Runtime;
 using Photon.Pun;
 using PlayerController;
-using StandardAssets.Characters.FirstPerson;
 using System;
 using System.Collections;
 using TMPro;

@@ -104,10 +104,7 @@ namespace MetaversePack.Runtime {
                 description.text = infoboxData.description.Replace("\r", "");
 
                 // Resetting
-                for (int i = 0; i < scrollPanel.NumberOfPanels; i++)
-                    scrollPanel.Remove(0);
-
-                for (int i = 0; i < scrollPanel.NumberOfPanels; i++)
+                while (scrollPanel.NumberOfPanels > 0)
                     scrollPanel.Remove(0);
 
                 foreach (Sprite image in infoboxData.descriptionImages) {

@@ -51,6 +51,7 @@ namespace MetaversePack.Runtime
 
         public void CheckEmptyInputField()
         {
+            continueButton.interactable = !string.IsNullOrEmpty(nicknameField.text);
         }
 
         public virtual void SavePlayerNickname() //Salvataggio del nickname

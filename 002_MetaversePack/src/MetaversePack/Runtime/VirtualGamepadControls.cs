@@ -46,7 +46,7 @@ namespace MetaversePack.Runtime
 
         void Awake()
         {
-            Destroy(gameObject);
+            if (!Application.isMobilePlatform) Destroy(gameObject);
             //Update variables for buttons display bug
             //Update the knob parent rect
             joystick.knobParentRectTransform = joystick.knob.transform.parent.GetComponent<RectTransform>();

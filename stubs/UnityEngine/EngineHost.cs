@@ -42,8 +42,12 @@ namespace UnityEngine
             InputSystem.Mouse.Reset(); InputSystem.InputAction.all.Clear(); InputSystem.EnhancedTouch.Touch.Reset();
             PhotonNetwork.Reset();
             updaters.Clear();
+            Servers.Registry.WebServerReachable = true;
             SynchronizationContext.SetSynchronizationContext(context);
         }
+
+        /// <summary>The root objects of the scene and those kept across loads.</summary>
+        public static IEnumerable<GameObject> Roots() => objects.Where(g => g && g.transform.parent is null).ToList();
 
         public static void RegisterScene(string name, Action build) => scenes.Add((name, build));
 

@@ -109,6 +109,7 @@ public static class Scenes
         var guide = Go("Guide");
         guide.AddComponent<GCStreamingSpeechRecognition>();
         var payload = ScriptableObject.CreateInstance<ChatGptPayload>();
+        payload.name = "Payload";
         payload.messages = new[] { new PayloadMessage(PayloadMessage.RoleType.system, "Sei Sofia, la guida della sede. Rispondi in italiano, in breve.") };
         Add<ChatGptHandler>(guide, "initialChatGptPayload", payload);
         guide.AddComponent<GCTextToSpeech>();

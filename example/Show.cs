@@ -13,7 +13,7 @@ public static class Show
         var text = new StringBuilder();
         if (target is null)
         {
-            text.AppendLine($"scene {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}");
+            text.AppendLine($"scene {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}, pointer at {UnityEngine.InputSystem.Mouse.current.position.ReadValue()}");
             foreach (var root in EngineHost.Roots()) Tree(root, 0, text, false);
         }
         else Tree(target, 0, text, true);
@@ -22,7 +22,7 @@ public static class Show
 
     private static void Tree(GameObject go, int depth, StringBuilder text, bool fields)
     {
-        var parts = go.GetComponents<Component>().Where(c => c is not Transform).Select(c =>
+        var parts = go.GetComponents<Component>().Where(c => c.GetType() != typeof(Transform)).Select(c =>
             c.GetType().GetMethod("ToString", System.Type.EmptyTypes).DeclaringType == typeof(Object) ? c.GetType().Name : $"{c.GetType().Name}: {c}");
         text.AppendLine($"{new string(' ', depth * 2)}{go.name}{(go.activeSelf ? "" : " (inactive)")} [{string.Join(", ", parts)}]");
         if (fields)

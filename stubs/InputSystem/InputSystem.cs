@@ -68,7 +68,7 @@ namespace UnityEngine.InputSystem
     public class Mouse
     {
         public static Mouse current { get; private set; } = new();
-        public readonly Vector2Control position = new();
+        public readonly Vector2Control position = new() { value = new Vector2(Screen.width / 2f, Screen.height / 2f) };
         public void WarpCursorPosition(Vector2 position) => this.position.value = position;
         internal static void Reset() => current = new Mouse();
     }

@@ -220,5 +220,6 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Vector2 anchoredPosition, sizeDelta, pivot = new(0.5f, 0.5f);
+        public override string ToString() => $"position {(Vector2)position}, anchored {anchoredPosition}, size {sizeDelta}";
     }
 }

@@ -22,6 +22,7 @@ static class Play
             field.SetValue(null, value);
         }
         Host.Start(mobile);
+        EngineHost.Run(0.1f);
     }
 
     public static void Do(params string[] lines)
@@ -36,4 +37,17 @@ static class Play
     public static void Login(string email = "mario@rossi.it", string nickname = "Mario") => Do(
         $"type Canvas/AccessPanel/Email {email}", $"type Canvas/AccessPanel/Nickname {nickname}",
         "submit Canvas/AccessPanel/Nickname", "wait 1");
+}
+
+static class Scene
+{
+    public static int ActiveIndex => UnityEngine.SceneManagement.SceneManager.GetActiveScene().buildIndex;
+    public static string Error => Play.Text("Canvas/AccessPanel/Error/Text");
+
+    /// <summary>Logged in, in the hub world.</summary>
+    public static void Hub(bool mobile = false)
+    {
+        Play.Start(mobile);
+        Play.Login();
+    }
 }

@@ -39,6 +39,7 @@ public static class Host
         var words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return;
         var rest = line.Trim().Split(' ', 2).ElementAtOrDefault(1) ?? "";
+        if (words[0] is "submit" or "click" or "enter" or "leave" or "hover" or "unhover" or "show" && rest != "") words = new[] { words[0], rest };
         float F(int i) => float.Parse(words[i], CultureInfo.InvariantCulture);
         try
         {

@@ -78,7 +78,7 @@ public static class Scenes
         var hud = Go("HUD", canvas);
         var interactionPanel = Go("InteractionPanel", hud);
         foreach (var mic in GCStreamingSpeechRecognition.Microphones)
-            Button(Go("Microphones", hud), mic, () => voice.UseMicrophone(mic));
+            Button(Go("Microphones", canvas), mic, () => voice.UseMicrophone(mic));
         var menu = Go("Menu", canvas, false);
         Add<InGameMenu>(Go("InGameMenu"), "hud", hud, "menuPanel", menu, "metaClassroomPanel", Go("MetaClassroom", menu, false));
         Scrollbar(canvas);

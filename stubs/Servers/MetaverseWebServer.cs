@@ -1,7 +1,7 @@
 // Stand-in for the project's web server: serverSettings.php, getMessage.php and the web-RPC methods
 // that the code calls, each answer computed from the request. Settings, from the environment:
 // METAVERSE_MIN_VERSION (the oldest app version let in; none by default) and METAVERSE_NOTICE (the
-// start-up notice; none by default).
+// start-up notice; none by default: then getMessage.php answers an empty body).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -54,10 +54,12 @@ namespace Servers
         {
             var minimum = Environment.GetEnvironmentVariable("METAVERSE_MIN_VERSION");
             var old = !string.IsNullOrEmpty(minimum) && (!Version.TryParse(version, out var v) || v < Version.Parse(minimum));
+            var notice = Environment.GetEnvironmentVariable("METAVERSE_NOTICE");
+            if (!old && string.IsNullOrEmpty(notice)) return "";
             return new JObject
             {
                 ["Code"] = old ? "1" : "0",
-                ["Data"] = old ? "" : Environment.GetEnvironmentVariable("METAVERSE_NOTICE") ?? "",
+                ["Data"] = old ? "" : notice,
             }.ToString(Formatting.None);
         }
 

@@ -48,7 +48,7 @@ public static class Scenes
         Button(stages, "Back", login.BackToLogin);
         Button(stages, "Logout", login.DisconnectAndLogin);
         var downloadError = Go("ErroreDownloadStage", stages, false);
-        Button(downloadError, "Retry", login.BackToLevelSelection);
+        Button(stages, "Retry", login.BackToLevelSelection);
         Set(login, "loading", Add<Image>(Go("Loading", canvas)), "accessPanel", access, "connectingPanel", connecting,
             "redirectPanel", redirect, "stageSelectorPanel", stages, "descrizioneStage", Go("DescrizioneStage", stages),
             "avvisoDownloadStage", Go("AvvisoDownloadStage", stages, false), "downloadStage", Go("DownloadStage", stages, false),

@@ -37,7 +37,7 @@ namespace Photon.Realtime
     [Serializable]
     public class AppSettings
     {
-        public string AppIdRealtime, AppIdVoice, AppVersion, FixedRegion;
+        public string AppIdRealtime, AppIdVoice;
     }
 
     public class ServerSettings : ScriptableObject
@@ -51,8 +51,8 @@ namespace Photon.Realtime
 
     public enum DisconnectCause
     {
-        None, DisconnectByClientLogic, CustomAuthenticationFailed, DnsExceptionOnConnect, ServerTimeout,
-        ClientTimeout, Exception, ExceptionOnConnect, MaxCcuReached, DisconnectByServerLogic
+        DisconnectByClientLogic, CustomAuthenticationFailed, DnsExceptionOnConnect, ServerTimeout,
+        ClientTimeout, Exception, ExceptionOnConnect, MaxCcuReached
     }
 
     public static class ErrorCode
@@ -75,7 +75,7 @@ namespace Photon.Realtime
     public class RoomOptions
     {
         public bool PublishUserId, IsOpen = true, IsVisible = true;
-        public int EmptyRoomTtl, MaxPlayers;
+        public int EmptyRoomTtl;
     }
 
     public class TypedLobby
@@ -94,7 +94,6 @@ namespace Photon.Realtime
     public class Player
     {
         public string NickName;
-        public int ActorNumber;
         public Hashtable CustomProperties { get; } = new();
 
         /// <summary>Merges the given properties into CustomProperties; a null value removes the key.</summary>

@@ -32,7 +32,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero => new(0, 0, 0);
         public static Vector3 one => new(1, 1, 1);
         public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
@@ -137,7 +136,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine($"Warning: {message}");
         public static void LogError(object message) => Console.WriteLine($"Error: {message}");
         public static void LogException(Exception e) => Console.WriteLine(Environment.GetEnvironmentVariable("STUBS_TRACE") is null ? $"Exception: {e.GetType().Name}: {e.Message}" : $"Exception: {e}");
         public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
@@ -151,10 +149,6 @@ namespace UnityEngine
         public static bool HasKey(string key) => prefs.ContainsKey(key);
         public static string GetString(string key, string defaultValue = "") => prefs.TryGetValue(key, out var v) ? v as string ?? defaultValue : defaultValue;
         public static void SetString(string key, string value) => prefs[key] = value;
-        public static int GetInt(string key, int defaultValue = 0) => prefs.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static void SetInt(string key, int value) => prefs[key] = value;
-        public static void DeleteKey(string key) => prefs.Remove(key);
-        public static void Save() { }
     }
 
     public static class LayerMask

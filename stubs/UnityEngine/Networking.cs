@@ -65,7 +65,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal UnityWebRequest request;
-        public UnityWebRequest webRequest => request;
         public override bool isDone => request.isDone;
     }
 }

@@ -124,7 +124,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public void SendMessage(string methodName, object value = null) => gameObject.SendMessage(methodName, value);
     }
 
     public class Behaviour : Component
@@ -162,17 +161,6 @@ namespace UnityEngine
         {
             if (routine is null) throw new NullReferenceException("routine is null");
             foreach (var c in EngineHost.coroutines.Where(c => c.owner == this && c.root == routine)) c.done = true;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine is null) throw new NullReferenceException("routine is null");
-            routine.done = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var c in EngineHost.coroutines.Where(c => c.owner == this)) c.done = true;
         }
     }
 

@@ -85,7 +85,9 @@ public class LoginTests
     {
         Scene.Hub();
         SceneManager.LoadScene(0);
-        Play.Do("wait 0.1", "click Canvas/StageSelectorPanel/Retry");
+        Play.Do("wait 0.1");
+        Host.Find("Canvas/StageSelectorPanel/DescrizioneStage").SetActive(false);
+        Play.Do("click Canvas/StageSelectorPanel/Retry");
         Assert.True(Host.Find("Canvas/StageSelectorPanel").activeSelf);
         Assert.True(Host.Find("Canvas/StageSelectorPanel/DescrizioneStage").activeSelf);
         Play.Do("click Canvas/StageSelectorPanel/Logout", "wait 0.1");

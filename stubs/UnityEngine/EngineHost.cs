@@ -94,7 +94,7 @@ namespace UnityEngine
         }
 
         private static IEnumerable<Behaviour> Live() =>
-            Order(objects.ToList().Where(g => g && !g.asset).SelectMany(g => g.components.OfType<Behaviour>()).ToList());
+            Order(objects.ToList().Where(g => g).SelectMany(g => g.components.OfType<Behaviour>()).ToList());
 
         private static readonly Dictionary<Type, int> orders = new();
         private static List<Behaviour> Order(List<Behaviour> list) => list.OrderBy(b =>

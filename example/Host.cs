@@ -36,11 +36,12 @@ public static class Host
 
     public static void Execute(string line)
     {
+        var tokens = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return;
         var rest = line.Trim().Split(' ', 2).ElementAtOrDefault(1) ?? "";
         if (words[0] is "submit" or "click" or "enter" or "leave" or "hover" or "unhover" or "show" && rest != "") words = new[] { words[0], rest };
-        float F(int i) => float.Parse(words[i], CultureInfo.InvariantCulture);
+        float F(int i) => float.Parse(tokens[i], CultureInfo.InvariantCulture);
         try
         {
             switch (words[0])
@@ -54,15 +55,9 @@ public static class Host
                     break;
                 case "enter": Find(words[1]).SendMessage("OnTriggerEnter", LocalPlayer()); break;
                 case "leave": Find(words[1]).SendMessage("OnTriggerExit", LocalPlayer()); break;
-                case "press":
-                    words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    InputAction.Press(words[1], words.Length > 3 ? new Vector2(F(2), F(3)) : 1f);
-                    break;
+                case "press": InputAction.Press(tokens[1], tokens.Length > 3 ? new Vector2(F(2), F(3)) : 1f); break;
                 case "release": InputAction.Release(words[1]); break;
-                case "touch":
-                    words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    Touch.Feed(words[1], int.Parse(words[2]), words.Length > 4 ? new Vector2(F(3), F(4)) : default);
-                    break;
+                case "touch": Touch.Feed(tokens[1], int.Parse(tokens[2]), tokens.Length > 4 ? new Vector2(F(3), F(4)) : default); break;
                 case "hover": foreach (var h in Find(words[1]).GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(new PointerEventData()); break;
                 case "unhover": foreach (var h in Find(words[1]).GetComponents<IPointerExitHandler>()) h.OnPointerExit(new PointerEventData()); break;
                 case "say": GCStreamingSpeechRecognition.Hear(rest); break;

@@ -47,9 +47,7 @@ namespace UnityEngine
             var copy = new GameObject(source.name) { layer = source.layer, tag = source.tag, active = source.active };
             map[source] = copy;
             foreach (var c in source.components)
-                map[c] = c is Transform && c.GetType() == typeof(Transform) ? copy.transform : copy.AddComponent(c.GetType());
-            copy.transform.localScale = source.transform.localScale;
-            copy.transform.localPosition = source.transform.localPosition;
+                map[c] = c.GetType() == typeof(Transform) ? copy.transform : copy.AddComponent(c.GetType());
             EngineHost.building = building;
             foreach (var child in source.transform.children) Copy(child.gameObject, map).transform.SetParent(copy.transform);
             return copy;

@@ -149,7 +149,7 @@ public static class Scenes
             Go("Image", prefab).AddComponent<Image>();
             return prefab;
         });
-        Add<InfoboxLoader>(box, "infoboxData", data, "title", Text(panel, "Title", ""), "description", Text(Go("Description", panel), "Text", ""),
+        Add<InfoboxLoader>(box, "title", Text(panel, "Title", ""), "description", Text(Go("Description", panel), "Text", ""),
             "videoPlayer", video.AddComponent<VideoPlayer>(), "scrollPanel", Add<SimpleScrollSnap>(images, "Content", Rect("Content", images)),
             "hintButtonCG", Add<CanvasGroup>(Go("Hint", box)), "buttonInteractionPanel", interactionPanel, "infoboxPanel", panel.AddComponent<CanvasGroup>(),
             "imagePrefab", imagePrefab, "closeButton", Add<Button>(Go("Close", panel)));

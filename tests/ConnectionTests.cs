@@ -25,6 +25,7 @@ public class ConnectionTests
     {
         Scene.Hub();
         var receiver = new Receiver();
+        ConnectionStabilizer.instance.WebRpcCall("sqlexecute", Params("query", "SELECT 0"));
         ConnectionStabilizer.instance.WebRpcCall("sqlexecute", Params("query", "SELECT 1"), true, nameof(Receiver.OnResult), receiver);
         Play.Do("wait 0.1");
         Assert.Equal("SELECT 1", receiver.answer["query"]);

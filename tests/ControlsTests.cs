@@ -37,8 +37,12 @@ public class ControlsTests
         scrollbar.direction = Scrollbar.Direction.LeftToRight;
         Play.Do("press UI/GamepadScrollbar 1 0.5", "wait 1", "release UI/GamepadScrollbar");
         Assert.Equal(1f, scrollbar.value);
-        Play.Do("unhover Canvas/Scrollbar", "press UI/GamepadScrollbar -1 -1", "wait 0.5");
-        Assert.Equal(1f, scrollbar.value);
+        Play.Do("press UI/GamepadScrollbar -1 -1", "unhover Canvas/Scrollbar");
+        var left = scrollbar.value;
+        Play.Do("wait 0.5", "release UI/GamepadScrollbar");
+        Assert.Equal(left, scrollbar.value);
+        Play.Do("hover Canvas/Scrollbar", "press UI/GamepadScrollbar -1 -1", "wait 0.5");
+        Assert.Equal(left - 0.5f, scrollbar.value, 0.02f);
     }
 
     [Fact]

@@ -66,6 +66,58 @@ public class GuideTests
         Play.Do("wait 6", "click Guide/Chat/Record", "say    ", "wait 3");
         Assert.Equal(2, Lines().Length);
         Assert.True(string.IsNullOrEmpty(Play.Get<TMPro.TMP_Text>("Guide/Chat/Answer").text));
+        Play.Do("click Guide/Chat/Record", "say Dove si trova", "wait 0.4", "press UI/Interact", "release UI/Interact", "wait 0.1");
+        Play.Do("press UI/Interact", "release UI/Interact", "wait 0.1");
+        Ask("Ciao");
+        Assert.Equal("Tu:Ciao", Lines()[0]);
+    }
+
+    [Fact]
+    public void AnAnswerCutAtTheTokenLimitIsSpokenAndEndsTheReply()
+    {
+        Play.Start();
+        Resources.Load<ChatGptConfig>("ChatBotConfig").maxTokens = 6;
+        Play.Login();
+        OpenChat();
+        Ask("Dove si trova la biblioteca?");
+        Assert.Equal("Sofia:Hai chiesto: Dove si trova la\n", Lines()[1]);
+        Assert.True(Play.Get<AudioSource>("Guide").clip);
+        Play.Do("click Guide/Chat/Record");
+        Assert.True(Play.Get<FrostweepGames.Plugins.GoogleCloud.StreamingSpeechRecognition.GCStreamingSpeechRecognition>("Guide").IsRecording);
+    }
+
+    [Fact]
+    public void MarkupCharactersAreSpokenAndAFailedPhraseDoesNotStallTheQueue()
+    {
+        Scene.Hub();
+        OpenChat();
+        var failures = 0;
+        Play.Get<FrostweepGames.Plugins.GoogleCloud.TextToSpeech.GCTextToSpeech>("Guide").SynthesizeFailedEvent += (_, _) => failures++;
+        Ask("Sale & pepe?");
+        Assert.Equal(0, failures);
+        var path = System.Environment.GetEnvironmentVariable("PATH");
+        System.Environment.SetEnvironmentVariable("PATH", "");
+        try { Ask("Ciao"); }
+        finally { System.Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.NotEqual(0, failures);
+        Ask("E la mensa?");
+        Assert.True(Play.Get<AudioSource>("Guide").clip);
+    }
+
+    [Fact]
+    public void GuideWorksOnAMachineWithoutMicrophones()
+    {
+        var microphones = FrostweepGames.Plugins.GoogleCloud.StreamingSpeechRecognition.GCStreamingSpeechRecognition.Microphones;
+        var all = microphones.ToArray();
+        microphones.Clear();
+        try
+        {
+            Scene.Hub();
+            OpenChat();
+        }
+        finally { microphones.AddRange(all); }
+        Assert.Equal(1f, Play.Get<CanvasGroup>("Guide/Chat").alpha);
+        Assert.Empty(EngineHost.Errors);
     }
 
     [Fact]

@@ -49,6 +49,23 @@ public class VenueTests
         Play.Do("click VideoBox/Panel/Close");
         Assert.False(video.isPlaying);
         Assert.True(Player.localPlayerInstance.controlsEnabled);
+        var first = video.targetTexture;
+        Play.Do("press UI/Interact", "release UI/Interact", "wait 0.1");
+        Assert.False(first);
+        Assert.True(video.targetTexture);
+    }
+
+    [Fact]
+    public void InfoboxIgnoresPropsAndLetsGoOfTheKeyWhenDestroyed()
+    {
+        Scene.Hub();
+        Host.Find("InfoBox").SendMessage("OnTriggerEnter", new GameObject("Prop").AddComponent<BoxCollider>());
+        Assert.Empty(EngineHost.Errors);
+        Play.Do("enter InfoBox");
+        Object.Destroy(Host.Find("InfoBox"));
+        Play.Do("wait 0.1", "press UI/Interact", "release UI/Interact", "wait 0.1");
+        Assert.True(Player.localPlayerInstance.controlsEnabled);
+        Assert.Empty(EngineHost.Errors);
     }
 
     [Fact]
@@ -66,6 +83,7 @@ public class VenueTests
         Assert.Equal("Auditorium", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         Assert.Equal("Auditorium", PhotonNetwork.CurrentRoom.Name);
         Assert.True(Player.localPlayerInstance);
+        Assert.True(ConnectionStabilizer.instance);
         Assert.Empty(EngineHost.Errors);
     }
 

@@ -114,8 +114,8 @@ public sealed class ChatBotNpcInteractions : ChatBotNpc
     private void OnTriggerEnter(Collider other)
     {
         // Only the local player's avatar arms the interaction, so remote avatars entering the
-        // trigger do nothing.
-        if (other.GetComponent<PhotonView>().IsMine)
+        // trigger do nothing, nor does a collider without a PhotonView.
+        if (other.TryGetComponent(out PhotonView view) && view.IsMine)
         {
             hintButtonCG.FadeCanvasGroup(1f, 0.2f, this);
             // Subscribed on enter and removed on exit, so the interaction key opens the menu only
@@ -126,7 +126,7 @@ public sealed class ChatBotNpcInteractions : ChatBotNpc
 
     private void OnTriggerExit(Collider other)
     {
-        if (other.GetComponent<PhotonView>().IsMine)
+        if (other.TryGetComponent(out PhotonView view) && view.IsMine)
         {
             hintButtonCG.FadeCanvasGroup(0f, 0.2f, this);
             InteractionManager.ActivateInteraction -= OpenBotMenu;
@@ -323,7 +323,8 @@ public sealed class ChatBotNpcInteractions : ChatBotNpc
             InteractionManager.ActivateInteraction += OpenBotMenu;
             try { InteractionManager.CloseActiveInteraction -= OpenBotMenu; }
             catch (NullReferenceException e) { Debug.LogError(e); }
-            // Closing clears the chat history, so every visit starts empty.
+            // Closing clears the chat history and the partial transcript, so every visit starts empty.
+            speechToTextResult = null;
             foreach (Transform t in chatContentContainerTrans)
             {
                 Destroy(t.gameObject);

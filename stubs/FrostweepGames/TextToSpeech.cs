@@ -1,5 +1,5 @@
-// Stand-in for the speech plugin's text-to-speech: hands on to espeak-ng (SSML with -m, the speaking
-// rate, WAV out) and returns the WAV as base64 audioContent; GetAudioClipFromBase64 reads LINEAR16 WAV.
+// Stand-in for the speech plugin's text-to-speech: hands on to espeak-ng (SSML with -m, refused when it
+// is not well-formed XML; the speaking rate, WAV out) and returns the WAV as base64 audioContent; GetAudioClipFromBase64 reads LINEAR16 WAV.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -55,6 +55,7 @@ namespace FrostweepGames.Plugins.GoogleCloud.TextToSpeech
             Action answer;
             try
             {
+                if (isSSML) System.Xml.Linq.XElement.Parse(content);
                 using var p = Process.Start(start);
                 var error = p.StandardError.ReadToEnd();
                 p.WaitForExit();

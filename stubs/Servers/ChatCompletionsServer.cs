@@ -1,6 +1,7 @@
 // Stand-in for the chat model's server (/v1/chat/completions): what no package can do. The reply is
 // computed from the last user message; with "stream" it writes SSE chunks of the reply's tokens (words
-// with their leading spaces), then a "stop" chunk and [DONE]; without, one message.
+// with their leading spaces), then a "stop" chunk and [DONE]; without, one message. A reply longer than
+// max_tokens is cut there, with the finish reason "length".
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
@@ -23,17 +24,20 @@ namespace Servers
             }
             var question = ((JArray)body["messages"] ?? new JArray()).LastOrDefault(m => (string)m["role"] == "user")?["content"]?.ToString().Trim();
             var reply = string.IsNullOrEmpty(question) ? null : Reply(question);
+            var limit = (int?)body["max_tokens"] is > 0 and int max ? max : int.MaxValue;
+            var words = (reply ?? "").Split(' ');
+            var finish = words.Length > limit ? "length" : "stop";
+            reply = reply is null ? null : string.Join(' ', words.Take(limit));
             if ((bool?)body["stream"] != true)
             {
-                var choices = reply is null ? new JArray() : new JArray(Choice("message", reply, "stop"));
+                var choices = reply is null ? new JArray() : new JArray(Choice("message", reply, finish));
                 yield return new JObject { ["object"] = "chat.completion", ["choices"] = choices }.ToString(Formatting.None);
                 yield break;
             }
             yield return Chunk(new JObject { ["role"] = "assistant", ["content"] = "" }, null);
-            var words = (reply ?? "").Split(' ');
-            for (var i = 0; i < words.Length && reply is not null; i++)
+            for (var i = 0; i < words.Length && i < limit && reply is not null; i++)
                 yield return Chunk(new JObject { ["content"] = (i == 0 ? "" : " ") + words[i] }, null);
-            yield return Chunk(new JObject(), "stop");
+            yield return Chunk(new JObject(), finish);
             yield return "data: [DONE]\n\n";
         }
 

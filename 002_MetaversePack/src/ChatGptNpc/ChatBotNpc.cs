@@ -4,6 +4,7 @@ using Google.Cloud.Speech.V1;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Security;
 using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
@@ -104,12 +105,7 @@ namespace ChatGptNpc
             chatGptHandler.onResponseError += GetChatGptError;
             textToSpeech.SynthesizeSuccessEvent +=
                 GetVoiceResult;
-            // Synthesis failures are not handled, so sendingSpeechRequest stays true and the queue
-            // stalls; this lambda is also never removed in OnDisable.
-            textToSpeech.SynthesizeFailedEvent += (string error, long requestId) =>
-            {
-                
-            };
+            textToSpeech.SynthesizeFailedEvent += GetVoiceError;
         }
 
         protected virtual void OnDisable()
@@ -123,6 +119,7 @@ namespace ChatGptNpc
             chatGptHandler.onResponseError -= GetChatGptError;
             textToSpeech.SynthesizeSuccessEvent -=
                 GetVoiceResult;
+            textToSpeech.SynthesizeFailedEvent -= GetVoiceError;
         }
 
         /// <summary>
@@ -202,8 +199,10 @@ namespace ChatGptNpc
         private void RefreshMicsButtonOnClickHandler()
         {
             speechRecognition.RequestMicrophonePermission();
-            // Throws if no microphone is present, since it takes index 0 unconditionally.
-            speechRecognition.SetMicrophoneDevice(speechRecognition.GetMicrophoneDevices()[0]);
+            // With no microphone present, no device is set.
+            var microphones = speechRecognition.GetMicrophoneDevices();
+            if (microphones.Length > 0)
+                speechRecognition.SetMicrophoneDevice(microphones[0]);
         }
 
         /// <summary>
@@ -278,9 +277,9 @@ namespace ChatGptNpc
 
         private void Synthesize(string text)
         {
-            // Wraps in SSML and forces "its" to be read letter by letter; the match ignores case
-            // and word boundaries.
-            text = "<speak>" + Regex.Replace(text, "its",
+            // Escapes the text, wraps it in SSML and forces the word "its" to be read letter by
+            // letter; the match ignores case.
+            text = "<speak>" + Regex.Replace(SecurityElement.Escape(text), @"\bits\b",
                 "<say-as interpret-as=\"verbatim\">its</say-as>", RegexOptions.IgnoreCase) + "</speak>";
             // Blocks the queue from sending another phrase until this audio arrives.
             sendingSpeechRequest = true;
@@ -309,6 +308,14 @@ namespace ChatGptNpc
             sendingSpeechRequest = false;
             // Marks the first audio so later tokens no longer count toward cutPhrases.
             firstAudioPlayed = true;
+        }
+
+        /// <summary>
+        /// A phrase that fails to synthesize is dropped, so the queue goes on with the next one.
+        /// </summary>
+        private void GetVoiceError(string error, long requestId)
+        {
+            sendingSpeechRequest = false;
         }
 
         /// <summary>

@@ -43,13 +43,15 @@ namespace ChatGptNpc
         }
 
         /// <summary>
-        /// sendWebRequest is null before the first question; the catch swallows that case.
+        /// sendWebRequest is null before the first question; the catch swallows that case. Disposing
+        /// the stopped request's iterator disposes its web requests.
         /// </summary>
         public void StopAnswer()
         {
             try
             {
                 StopCoroutine(sendWebRequest);
+                (sendWebRequest as IDisposable)?.Dispose();
                 onResponseEnd?.Invoke();
             }
             catch (NullReferenceException)
@@ -126,7 +128,9 @@ namespace ChatGptNpc
                     while (!stopTrigger)
                     {
                         // Rereads the whole buffer each pass and splits on "data:"; tokenSent
-                        // skips chunks already handled.
+                        // skips chunks already handled. Once the request was done before the read,
+                        // nothing more can arrive, so the pass is the last.
+                        var requestDone = asyncOp.isDone;
                         var jsonArray = www.downloadHandler.text
                             .Split("data:", StringSplitOptions.RemoveEmptyEntries)
                             .DefaultIfEmpty()
@@ -134,7 +138,8 @@ namespace ChatGptNpc
                         while (tokenSent < jsonArray.Length)
                         {
                             // Empty pieces are skipped; the code then still tries to parse the
-                            // same index, which the catch absorbs.
+                            // same index. A piece that does not parse (not yet complete, an error
+                            // or the end marker) ends the pass, to be read again.
                             if (string.IsNullOrEmpty(jsonArray[tokenSent]))
                             {
                                 tokenSent++;
@@ -158,9 +163,15 @@ namespace ChatGptNpc
                             }
                             catch (Exception)
                             {
+                                break;
                             }
 
                             yield return null;
+                        }
+
+                        if (requestDone)
+                        {
+                            break;
                         }
 
                         yield return null;
@@ -179,7 +190,8 @@ namespace ChatGptNpc
                     }
                 }
 
-                if (www.result != UnityWebRequest.Result.Success)
+                // After the stop chunk the stream may still be open; that is no error.
+                if (www.result != UnityWebRequest.Result.Success && www.result != UnityWebRequest.Result.InProgress)
                 {
                     onResponseError?.Invoke(www.downloadHandler.text);
                 }
@@ -190,7 +202,7 @@ namespace ChatGptNpc
                     if (response.choices.Length != 0)
                     {
                         // Non-streamed answers get the same SSML treatment as synthesized phrases.
-                        var answer = Regex.Replace("<speak>" + response.choices[0].message.content + "</speak>", "its",
+                        var answer = Regex.Replace("<speak>" + response.choices[0].message.content + "</speak>", @"\bits\b",
                             "<say-as interpret-as=\"verbatim\">its</say-as>", RegexOptions.IgnoreCase);
                         onResponseSuccess?.Invoke(answer);
                     }

@@ -82,7 +82,9 @@ namespace MetaversePack.Runtime {
         private void Awake () {
             PhotonNetwork.AutomaticallySyncScene = true;
 
-            instance = this;
+            // A duplicate from a reload of the first scene leaves the persistent instance in place.
+            if (!instance)
+                instance = this;
         }
 
         // Start is called before the first frame update
@@ -296,12 +298,12 @@ namespace MetaversePack.Runtime {
                 }
             }
 
+            // Increment the request index, so every request carries its own id
+            try {webrpcRequestIndex++;} catch {webrpcRequestIndex = 0;}
             // Check if the callback and the object that requested this WebRPC are not empty
             if (successCallbackObject == null || successCallbackFuncName == null) return;
             // Add this method to a queue to be called when the response is received
-            WebRpcRequestCallbackQueue.Add(new WebRpcCallbackQueue(webrpcRequestIndex, successCallbackFuncName, successCallbackObject));
-            // Increment the request index
-            try {webrpcRequestIndex++;} catch {webrpcRequestIndex = 0;}
+            WebRpcRequestCallbackQueue.Add(new WebRpcCallbackQueue((int)parameters["requestId"], successCallbackFuncName, successCallbackObject));
         }
 
         /// <summary>
@@ -463,14 +465,11 @@ namespace MetaversePack.Runtime {
         }
 
         public static void CreateOrJoinRoom (RedirectRoomInfo redirectRoomInfo) {
-            // The room is named after the scene that was active before this call, not the new
-            // sceneName.
-            string previousScenName = activeSceneName;
             // Update the scenecName this client is in
             activeSceneName = redirectRoomInfo.sceneName;
 
-            // Join the room
-            PhotonNetwork.JoinOrCreateRoom(previousScenName, redirectRoomInfo.roomOptions, TypedLobby.Default);
+            // Join the room, named after the scene
+            PhotonNetwork.JoinOrCreateRoom(activeSceneName, redirectRoomInfo.roomOptions, TypedLobby.Default);
         }
 
         public static void LoadLevel (RedirectRoomInfo info) {

@@ -159,9 +159,9 @@ namespace MetaversePack.Runtime {
 
         private IEnumerator MoveScrollbar() {
             while (true) {
-                if (scrollValue != Vector2.zero) {
-                    // Throws if activeScrollbar becomes null while scrolling, because only the
-                    // start and move events check for it.
+                // activeScrollbar may become null while scrolling; only the start and move events
+                // check for it otherwise.
+                if (scrollValue != Vector2.zero && activeScrollbar != null) {
                     Scrollbar.Direction direction = activeScrollbar.direction;
                     // Horizontal scrollbars take the stick's x axis and vertical ones its y axis,
                     // changing the value by stick × seconds each frame.

@@ -81,6 +81,8 @@ namespace MetaversePack.Runtime {
         * in that script has to have infobox_trigger script with its SO
         */
         internal void LoadInfobox(InfoboxData infoboxData, InfoboxTrigger infoboxTrigger) {
+            // Update reads the open box's data from the field
+            this.infoboxData = infoboxData;
             // Assign the function to the close button delegate
             closeButton.onClick.RemoveAllListeners();
             // Listeners are cleared first so closing one box never also fires the previous box's
@@ -120,6 +122,9 @@ namespace MetaversePack.Runtime {
         }
 
         private void CreateAndAssignRenderTexture(InfoboxData infoboxData) {
+            // The previous video's texture is destroyed first.
+            if (renderTexture)
+                Destroy(renderTexture);
             renderTexture = null;
             // A new 1280×720 texture with a 24-bit depth buffer is made on each video open.
             renderTexture = new RenderTexture(1280, 720, 24);

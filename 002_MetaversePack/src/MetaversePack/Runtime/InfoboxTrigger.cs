@@ -24,18 +24,23 @@ namespace MetaversePack.Runtime {
 
         private void OnTriggerEnter(Collider other) {
             // Only the local player's own collider shows the hint and subscribes, so remote
-            // avatars do not trigger it. Colliders without a PhotonView throw here.
-            if (other.GetComponent<Photon.Pun.PhotonView>().IsMine) {
+            // avatars do not trigger it, nor do colliders without a PhotonView.
+            if (other.TryGetComponent(out Photon.Pun.PhotonView view) && view.IsMine) {
                 Utility.FadeCanvasGroup(hintButtonCG, 1, 0.2f, this);
                 InteractionManager.ActivateInteraction += OpenInfobox;
             }
         }
 
         private void OnTriggerExit(Collider other) {
-            if (other.GetComponent<Photon.Pun.PhotonView>().IsMine) {
+            if (other.TryGetComponent(out Photon.Pun.PhotonView view) && view.IsMine) {
                 Utility.FadeCanvasGroup(hintButtonCG, 0, 0.2f, this);
                 InteractionManager.ActivateInteraction -= OpenInfobox;
             }
+        }
+
+        // The static interaction event must not keep a destroyed trigger.
+        private void OnDestroy() {
+            InteractionManager.ActivateInteraction -= OpenInfobox;
         }
 
         public virtual void OpenInfobox() {

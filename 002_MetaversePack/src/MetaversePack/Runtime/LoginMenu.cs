@@ -430,7 +430,7 @@ namespace MetaversePack.Runtime
                 { "appName", appNamePrefix }
             };
             string jsonString = JsonConvert.SerializeObject(dictionary);
-            UnityWebRequest request = UnityWebRequest.Put("https://www.metaverse-server.example/serverSettings.php", jsonString);
+            using UnityWebRequest request = UnityWebRequest.Put("https://www.metaverse-server.example/serverSettings.php", jsonString);
 
             request.method = UnityWebRequest.kHttpVerbPOST;
             request.SetRequestHeader("Authorization", APP_DATA_POST_TOKEN);
@@ -446,6 +446,12 @@ namespace MetaversePack.Runtime
             {
                 Debug.LogError($"POST App settings photon failed: {request.error}");
                 return appSettings;
+            }
+            // An HTTP error's body need not be JSON
+            if (request.result == UnityWebRequest.Result.ProtocolError)
+            {
+                Debug.LogError($"POST App settings photon failed: {request.error}");
+                return null;
             }
 
             Dictionary<string, object> dataObject = JsonConvert.DeserializeObject<Dictionary<string, object>>(request.downloadHandler.text);
@@ -478,7 +484,7 @@ namespace MetaversePack.Runtime
                 version = Application.version
             });
 
-            var request = UnityWebRequest.Put("http://metaverse-server.example/getMessage.php", jsonString);
+            using var request = UnityWebRequest.Put("http://metaverse-server.example/getMessage.php", jsonString);
 
             request.SetRequestHeader("Content-Type", "application/json");
             request.method = "POST";

@@ -37,7 +37,7 @@ namespace MetaversePack.Runtime
         void OnTriggerEnter(Collider other)
         {
             //Questa parte viene eseguita solo se il player è quello attuale
-            if (other.GetComponent<PhotonView>().IsMine)
+            if (other.TryGetComponent(out PhotonView view) && view.IsMine)
             {
                 TriggerMenu();
             }

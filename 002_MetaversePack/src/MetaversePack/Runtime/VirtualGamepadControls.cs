@@ -107,8 +107,8 @@ namespace MetaversePack.Runtime
 
                 // Move the knob
                 joystick.knob.anchoredPosition = touchPosition;
-                // Update the movement amount
-                movementAmount = touchPosition / halfSize;
+                // Update the movement amount, at most 1
+                movementAmount = Vector2.ClampMagnitude(touchPosition / halfSize, 1f);
                 // Invoke the movement update
                 OnVirtualGamepadMove?.Invoke(movementAmount);
             }

@@ -73,7 +73,7 @@ public class GuideTests
     }
 
     [Fact]
-    public void AnAnswerCutAtTheTokenLimitIsSpokenAndEndsTheReply()
+    public void StreamsEndingWithoutAStopChunkEndTheReplyAndSpeakWhatCame()
     {
         Play.Start();
         Resources.Load<ChatGptConfig>("ChatBotConfig").maxTokens = 6;
@@ -82,6 +82,11 @@ public class GuideTests
         Ask("Dove si trova la biblioteca?");
         Assert.Equal("Sofia:Hai chiesto: Dove si trova la\n", Lines()[1]);
         Assert.True(Play.Get<AudioSource>("Guide").clip);
+        var errors = new List<string>();
+        ChatGptHandler.Instance.onResponseError += errors.Add;
+        Servers.Registry.ChatServerReachable = false;
+        Ask("E la mensa?");
+        Assert.Single(errors);
         Play.Do("click Guide/Chat/Record");
         Assert.True(Play.Get<FrostweepGames.Plugins.GoogleCloud.StreamingSpeechRecognition.GCStreamingSpeechRecognition>("Guide").IsRecording);
     }

@@ -9,10 +9,13 @@ namespace Servers
         /// <summary>The writes of the server registered for the request's host; null for any other host.</summary>
         internal static IEnumerable<string> Open(UnityWebRequest request) => new System.Uri(request.url).Host switch
         {
-            "api.openai.com" => ChatCompletionsServer.Handle(request),
+            "api.openai.com" => ChatServerReachable ? ChatCompletionsServer.Handle(request) : null,
             "www.metaverse-server.example" or "metaverse-server.example" => MetaverseWebServer.Handle(request),
             _ => null,
         };
+
+        /// <summary>Whether the chat model's server answers: a host setting.</summary>
+        public static bool ChatServerReachable = true;
 
         /// <summary>Whether the web server answers web RPCs: a host setting.</summary>
         public static bool WebServerReachable = true;

@@ -42,7 +42,7 @@ namespace UnityEngine
             InputSystem.Mouse.Reset(); InputSystem.InputAction.all.Clear(); InputSystem.EnhancedTouch.Touch.Reset();
             PhotonNetwork.Reset();
             updaters.Clear();
-            Servers.Registry.WebServerReachable = true;
+            Servers.Registry.WebServerReachable = Servers.Registry.ChatServerReachable = true;
             SynchronizationContext.SetSynchronizationContext(context);
         }
 

@@ -358,7 +358,7 @@ namespace ChatGptNpc
             speechAudioSource.Stop();
             firstAudioPlayed = false;
             tokenCounter = 0;
-            totalText.text = null;
+            totalText.text = "";
             lastPhraseIndex = 0;
         }
     }

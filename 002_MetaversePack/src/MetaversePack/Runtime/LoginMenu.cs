@@ -450,7 +450,6 @@ namespace MetaversePack.Runtime
             // An HTTP error's body need not be JSON
             if (request.result == UnityWebRequest.Result.ProtocolError)
             {
-                Debug.LogError($"POST App settings photon failed: {request.error}");
                 return null;
             }
 

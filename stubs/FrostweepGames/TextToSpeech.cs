@@ -1,5 +1,6 @@
 // Stand-in for the speech plugin's text-to-speech: hands on to espeak-ng (SSML with -m, refused when it
-// is not well-formed XML; the speaking rate, WAV out) and returns the WAV as base64 audioContent; GetAudioClipFromBase64 reads LINEAR16 WAV.
+// is not well-formed XML; the speaking rate, WAV out) and returns the WAV as base64 audioContent;
+// GetAudioClipFromBase64 reads LINEAR16 WAV.
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -27,7 +27,8 @@ namespace Servers
             var limit = (int?)body["max_tokens"] is > 0 and int max ? max : int.MaxValue;
             var words = (reply ?? "").Split(' ');
             var finish = words.Length > limit ? "length" : "stop";
-            reply = reply is null ? null : string.Join(' ', words.Take(limit));
+            words = words.Take(limit).ToArray();
+            reply = reply is null ? null : string.Join(' ', words);
             if ((bool?)body["stream"] != true)
             {
                 var choices = reply is null ? new JArray() : new JArray(Choice("message", reply, finish));
@@ -35,7 +36,7 @@ namespace Servers
                 yield break;
             }
             yield return Chunk(new JObject { ["role"] = "assistant", ["content"] = "" }, null);
-            for (var i = 0; i < words.Length && i < limit && reply is not null; i++)
+            for (var i = 0; i < words.Length && reply is not null; i++)
                 yield return Chunk(new JObject { ["content"] = (i == 0 ? "" : " ") + words[i] }, null);
             yield return Chunk(new JObject(), finish);
             yield return "data: [DONE]\n\n";

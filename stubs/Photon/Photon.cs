@@ -57,7 +57,8 @@ namespace Photon.Realtime
 
     public static class ErrorCode
     {
-        public const int Ok = 0, InvalidOperation = -2, ExternalHttpCallFailed = 32744, HttpLimitReached = 32745, GameDoesNotExist = 32748;
+        public const int Ok = 0, InvalidOperation = -2, ExternalHttpCallFailed = 32744, HttpLimitReached = 32745, JoinFailedWithRejoinerNotFound = 32748,
+            JoinFailedPeerAlreadyJoined = 32750;
     }
 
     public static class ParameterCode
@@ -278,14 +279,14 @@ namespace Photon.Pun
             Send(t => t.OnDisconnected(cause));
         }
 
-        /// <summary>Rejoins the last room while it lives, else fails with 32748 back on the master server.</summary>
+        /// <summary>Rejoins the last room while it lives, else fails (rejoiner not found) back on the master server.</summary>
         public static bool ReconnectAndRejoin()
         {
             if (lastRoom is null || IsConnected) return false;
             var room = lastRoom;
             NetworkClientState = ClientState.Joining;
             if (Alive(room)) Send(t => t.OnJoinedRoom(), () => Enter(room));
-            else Send(t => t.OnJoinRoomFailed((short)ErrorCode.GameDoesNotExist, "Game does not exist"), OnMaster);
+            else Send(t => t.OnJoinRoomFailed(ErrorCode.JoinFailedWithRejoinerNotFound, "Rejoiner not found"), OnMaster);
             return true;
         }
 

@@ -128,7 +128,7 @@ namespace MetaversePack.Runtime {
             WebRpcResponse webRpcResponse = new WebRpcResponse(response);
 
             switch (response.ReturnCode) {
-                case (short)ErrorCode.Ok:
+                case ErrorCode.Ok:
                     webRpcResponse = new WebRpcResponse(response);
 
                     if (showDebugMessages)
@@ -209,7 +209,7 @@ namespace MetaversePack.Runtime {
                     }
 
                     break;
-                case (short)ErrorCode.InvalidOperation:
+                case ErrorCode.InvalidOperation:
                     // Both branches behave the same: disconnect and go back to the first scene.
                     // Only the log text differs.
                     if (PhotonNetwork.Server == ServerConnection.NameServer) {
@@ -224,7 +224,7 @@ namespace MetaversePack.Runtime {
                         SceneManager.LoadScene(0);
                     }
                     break;
-                case (short)ErrorCode.ExternalHttpCallFailed:
+                case ErrorCode.ExternalHttpCallFailed:
                     if (showDebugMessages)
                         Debug.LogErrorFormat("WebRPC call failed as request could not be sent to the server. {0}",
                             response.DebugMessage);
@@ -235,7 +235,7 @@ namespace MetaversePack.Runtime {
                         SceneManager.LoadScene(0);
                     }
                     break;
-                case (short)ErrorCode.HttpLimitReached:
+                case ErrorCode.HttpLimitReached:
                     if (showDebugMessages)
                         Debug.LogErrorFormat("WebRPCs rate limit exceeded: {0}", response.DebugMessage);
                     errorCount++;
@@ -377,16 +377,16 @@ namespace MetaversePack.Runtime {
             base.OnJoinRoomFailed(returnCode, message);
 
             switch (returnCode) {
-                // Room-not-found: if an InfoSede asset exists for the current scene, the room is
-                // recreated, otherwise the client disconnects.
-                case 32748:
+                // The rejoined room no longer holds this player: if an InfoSede asset exists for the
+                // current scene, the room is created or joined anew, otherwise the client disconnects.
+                case ErrorCode.JoinFailedWithRejoinerNotFound:
                     InfoSede info = Resources.Load<InfoSede>("InfoSede/" + activeSceneName);
                     if (info)
                         CreateOrJoinRoom(new RedirectRoomInfo(activeSceneName, info));
                     else
                         DisconnectFromServer("Connessione scaduta");
                     break;
-                case 32750:
+                case ErrorCode.JoinFailedPeerAlreadyJoined:
                     DisconnectFromServer("Si è verificato un errore sconosciuto, riprova");
                     break;
                 default:

@@ -124,13 +124,10 @@ namespace MetaversePack.Runtime {
         public override void OnWebRpcResponse (OperationResponse response) {
             if (showDebugMessages)
                 Debug.LogFormat("WebRPC operation response {0}", response.ToStringFull());
-            // This object is replaced in the Ok branch. Other return codes do not read it.
             WebRpcResponse webRpcResponse = new WebRpcResponse(response);
 
             switch (response.ReturnCode) {
                 case ErrorCode.Ok:
-                    webRpcResponse = new WebRpcResponse(response);
-
                     if (showDebugMessages)
                         Debug.LogFormat("Parsed WebRPC response {0}", response.ToStringFull());
 

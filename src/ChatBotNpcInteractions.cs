@@ -167,11 +167,11 @@ public sealed class ChatBotNpcInteractions : ChatBotNpc
         recording = false;
     }
     
-    private void GetInterimSpeechResult(SpeechRecognitionAlternative inteResult)
+    private void GetInterimSpeechResult(SpeechRecognitionAlternative interimResult)
     {
         // Skip blank interim results until some text has arrived, so silence creates no empty chat
         // line.
-        if (string.IsNullOrEmpty(inteResult.Transcript.Trim()) && string.IsNullOrEmpty(speechToTextResult))
+        if (string.IsNullOrEmpty(interimResult.Transcript.Trim()) && string.IsNullOrEmpty(speechToTextResult))
         {
             return;
         }
@@ -182,7 +182,7 @@ public sealed class ChatBotNpcInteractions : ChatBotNpc
         {
             chatLine = Instantiate(chatLinePrefab, chatContentContainerTrans).GetComponent<ChatGptUILine>();
             chatLine.SetLineType(ChatGptUILine.ChatGptLineType.Client);
-            chatLine.SetTextContent(inteResult.Transcript);
+            chatLine.SetTextContent(interimResult.Transcript);
         }
         else
         {
@@ -193,11 +193,11 @@ public sealed class ChatBotNpcInteractions : ChatBotNpc
             if (index > -1)
             {
                 string txt = chatLine.GetTextContent().Remove(index, speechToTextResult.Length);
-                chatLine.SetTextContent(txt.Insert(index, inteResult.Transcript));
+                chatLine.SetTextContent(txt.Insert(index, interimResult.Transcript));
             }
         }
 
-        speechToTextResult = inteResult.Transcript;
+        speechToTextResult = interimResult.Transcript;
     }
    
     private void GetSpeechToTextResult(SpeechRecognitionAlternative result)
